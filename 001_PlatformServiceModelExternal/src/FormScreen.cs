@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Platform.Model;
 using ServiceStack.ServiceHost;
 
 namespace Platform.ServiceModel.External

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Platform.Model;
 
 namespace Platform.ServiceModel.External
 {

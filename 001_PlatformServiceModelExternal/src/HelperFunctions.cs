@@ -465,7 +465,7 @@ namespace Platform.ServiceModel.External
         /// returns only the schema. Values look like "nvarchar(2147483647)"; for max types the size
         /// is reported as int.MaxValue.
         /// </summary>
-        public static IDictionary<string, string> GetColumnNames(SqlConnection sqlCon, string tableName)
+        public static IDictionary<string, string> GetColumnNames(this SqlConnection sqlCon, string tableName)
         {
             Dictionary<string, string> colNames = new Dictionary<string, string>();
 
@@ -626,7 +626,7 @@ namespace Platform.ServiceModel.External
         /// with its column values. The transaction is never committed here, so this is a diagnostic
         /// pass; the caller owns the connection and the transaction's outcome.
         /// </summary>
-        public static string GetBulkCopyFailedData(SqlConnection connection, string tableName, IDataReader dataReader)
+        public static string GetBulkCopyFailedData(this SqlConnection connection, string tableName, IDataReader dataReader)
         {
             StringBuilder failedData = new StringBuilder("Bulk copy failures:" + Environment.NewLine);
             SqlTransaction transaction = null;

@@ -9,12 +9,10 @@ using System.Web.Mvc;
 using System.Web.Security;
 
 using Hangfire;
-using Hangfire.SqlServer;
 
 using Platform.Integration;
 using Platform.Sync.ConnectionFactories;
 using Platform.Sync.Data;
-using Platform.Sync.Tasks;
 using Platform.Sync.Utils;
 using Platform.ServiceModel.External;
 

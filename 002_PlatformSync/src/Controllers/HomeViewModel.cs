@@ -8,7 +8,6 @@ using Hangfire.Storage.Monitoring;
 
 using Platform.Sync.Plugins;
 
-using ServiceStack.DataAnnotations;
 
 namespace Platform.Sync.Controllers
 {

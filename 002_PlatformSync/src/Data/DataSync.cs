@@ -13,14 +13,12 @@ using Platform.Sync.Attributes;
 using Platform.Sync.Clients;
 using Platform.Sync.Models;
 using Platform.Sync.Utils;
-using Platform.ServiceModel.Billing;
 using Platform.ServiceModel.External;
 using ServiceStack;
 using ServiceStack.OrmLite;
 
 using Platform.Sync.ConnectionFactories;
 using ServiceStack.ServiceClient.Web;
-using Platform.Sync.Tasks;
 
 namespace Platform.Sync.Data
 {

@@ -19,15 +19,15 @@ namespace Platform.Sync.Data
                                                    };
         private static string[] geoPointColTypes = new[]
                                                        {
-                                                             HelperFunctions.SqlDataType(FormElementType.Number), HelperFunctions.SqlDataType(FormElementType.Number),
-                                                             HelperFunctions.SqlDataType(FormElementType.Number), HelperFunctions.SqlDataType(FormElementType.Number),
-                                                             HelperFunctions.SqlDataType(FormElementType.Number)
+                                                             HelperFunctions.SqlDataType(FormElementType.Decimal), HelperFunctions.SqlDataType(FormElementType.Decimal),
+                                                             HelperFunctions.SqlDataType(FormElementType.Decimal), HelperFunctions.SqlDataType(FormElementType.Decimal),
+                                                             HelperFunctions.SqlDataType(FormElementType.Decimal)
                                                        };
         private static FormElementType[] geoPointDataTypes = new FormElementType[]
                                                        {
-                                                             FormElementType.Number, FormElementType.Number,
-                                                             FormElementType.Number, FormElementType.Number,
-                                                             FormElementType.Number
+                                                             FormElementType.Decimal, FormElementType.Decimal,
+                                                             FormElementType.Decimal, FormElementType.Decimal,
+                                                             FormElementType.Decimal
                                                        };
 
         private static Dictionary<string, Type> FendavexColumns = new Dictionary<string, Type>
@@ -123,7 +123,7 @@ namespace Platform.Sync.Data
                                                                      var colName = column.Name;
                                                                      var colDataType = HelperFunctions.SqlDataType(column.Type);
                                                                      var dataType = HelperFunctions.DataType(column.Type);
-                                                                     if (column.Type == FormElementType.Location)
+                                                                     if (column.Type == FormElementType.GeoPoint)
                                                                      {
                                                                            if (existingTable.Contains(column.Name))
                                                                            {
@@ -191,7 +191,7 @@ namespace Platform.Sync.Data
                                                          if (HelperFunctions.IsAnswerField(field.Name, formScreen))
                                                          {
                                                                var dataType = HelperFunctions.DataType(field.Type);
-                                                               if (field.Type == FormElementType.Location)
+                                                               if (field.Type == FormElementType.GeoPoint)
                                                                {
                                                                      if (existingCols.ContainsKey(field.Name))
                                                                      {
@@ -232,7 +232,7 @@ namespace Platform.Sync.Data
                                                                foreach (var response in answer)
                                                                {
                                                                      bool isMediaFile = false;
-                                                                     var isMedia = HelperFunctions.IsMediaType(response.Key, formScreen, ref isMediaFile);
+                                                                     var isMedia = HelperFunctions.IsMediaType(response.Key, formScreen, out isMediaFile);
                                                                      if (HelperFunctions.IsGeoPointType(response.Key, formScreen))
                                                                      {
                                                                            if (existingCols.ContainsKey(response.Key))
@@ -350,7 +350,7 @@ namespace Platform.Sync.Data
                                         catch (Exception e)
                                         {
                                         }
-                                        if (field.Type == FormElementType.Location && !entryData.Columns.Contains(field.Name))
+                                        if (field.Type == FormElementType.GeoPoint && !entryData.Columns.Contains(field.Name))
                                         {
                                               for (int ctr = 0; ctr < geoPointCols.Length; ctr++)
                                               {
@@ -427,7 +427,7 @@ namespace Platform.Sync.Data
             {
                 if (HelperFunctions.IsAnswerField(field.Name, formScreen))
                 {
-                    if (field.Type == FormElementType.Location)
+                    if (field.Type == FormElementType.GeoPoint)
                     {
                         // add location
                         for (var ctr = 0; ctr < geoPointCols.Length; ctr++)

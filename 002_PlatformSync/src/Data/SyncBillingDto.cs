@@ -1,7 +1,6 @@
 using System;
 using Platform.ServiceModel.External;
 using ServiceStack;
-using ServiceStack.Web;
 
 namespace Platform.Sync.Data
 {

@@ -6,7 +6,6 @@ using System.Reflection;
 using Hangfire;
 using Platform.Integration;
 using System.Web.Compilation;
-using WebActivator;
 #pragma warning disable 1591
 
 namespace Platform.Sync.Plugins
