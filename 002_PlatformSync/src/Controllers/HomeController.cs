@@ -161,7 +161,7 @@ namespace Platform.Sync.Controllers
               while (reader.Read())
               {
                 var data = reader["Data"].ToString();
-                var jobId = reader.GetInt32(1).ToString();
+                var jobId = reader.GetInt64(1).ToString();
                 // The JSON fields of the state's Data are mapped by name onto FailedAt and
                 // ExceptionMessage.
                 var details = ServiceStack.Text.JsonSerializer.DeserializeFromString<FailedJob>(data);

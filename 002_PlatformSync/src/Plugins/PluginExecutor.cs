@@ -112,9 +112,9 @@ namespace Platform.Sync.Plugins
                 if (Directory.Exists(sourceViewsDir))
                 {
                     var source = new DirectoryInfo(sourceViewsDir);
-                    // The target is the same path with the "pluginsbin\" segment removed, for
-                    // example "...\pluginsbin\Views" becomes "...\Views".
-                    var target = new DirectoryInfo(sourceViewsDir.Replace(@"pluginsbin\", string.Empty));
+                    // The target is the same path with the "pluginsbin" segment removed, for
+                    // example ".../pluginsbin/Views" becomes ".../Views".
+                    var target = new DirectoryInfo(sourceViewsDir.Replace("pluginsbin" + Path.DirectorySeparatorChar, string.Empty));
                     CopyFolder(source, target);
                 }
             }

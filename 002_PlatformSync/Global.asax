@@ -1,0 +1,1 @@
+<%@ Application Inherits="Platform.Sync.MvcApplication" Language="C#" %>

@@ -1,0 +1,163 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Web.Mvc;
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.CSharp;
+using Platform.Sync.Attributes;
+using Platform.Sync.Controllers;
+using Platform.Sync.Data;
+using Platform.Sync.Plugins;
+using Xunit;
+using static PlatformSync.Tests.TestServices;
+
+namespace PlatformSync.Tests
+{
+    /// <summary>
+    /// Sign-in, the dashboard's model, rescheduling and plug-ins, as the start joins them.
+    /// </summary>
+    public class DashboardTests
+    {
+        /// <summary>
+        /// Signs in on the started site (scripts/start.sh), as a browser does.
+        /// </summary>
+        [Theory]
+        [InlineData("admin@example.com", "change-me", true)]
+        [InlineData("admin@example.com", "wrong", false)]
+        [InlineData("", "change-me", false)]
+        public void Sign_in_accepts_only_a_listed_user_and_password(string email, string password, bool signedIn)
+        {
+            var site = "http://127.0.0.1:8080/";
+            var cookies = new CookieContainer();
+            var asked = Send(site + "Home/Index", null, cookies);
+            Assert.Equal(HttpStatusCode.Found, asked.StatusCode);
+            Assert.Contains("/Account/LogOn", asked.Headers["Location"]);
+
+            var answer = Send(site + "Account/LogOn?returnUrl=%2FHome%2FIndex", "Email=" + Uri.EscapeDataString(email) + "&Password=" + password, cookies);
+
+            if (signedIn)
+            {
+                Assert.Equal("/Home/Index", answer.Headers["Location"]);
+                Assert.Contains("Form tables", new StreamReader(Send(site + "Home/Index", null, cookies).GetResponseStream()).ReadToEnd());
+            }
+            else
+            {
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                Assert.Contains("Incorrect user name or password.", new StreamReader(answer.GetResponseStream()).ReadToEnd());
+            }
+        }
+
+        private static HttpWebResponse Send(string url, string form, CookieContainer cookies)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.AllowAutoRedirect = false;
+            request.CookieContainer = cookies;
+            request.Timeout = 120000;
+            if (form != null)
+            {
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                using (var writer = new StreamWriter(request.GetRequestStream())) writer.Write(form);
+            }
+            try
+            {
+                return (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                return (HttpWebResponse)ex.Response;
+            }
+        }
+
+        [Queue("dashboard")]
+        [ExponentialBackOffRetry(Attempts = 0)]
+        public static void FailingJob()
+        {
+            throw new InvalidOperationException("failed for the dashboard");
+        }
+
+        [Queue("dashboard")]
+        [ExponentialBackOffRetry(Attempts = 2)]
+        public static void RetriedJob()
+        {
+            throw new InvalidOperationException("retried for the dashboard");
+        }
+
+        [Fact]
+        public void Dashboard_shows_counts_scheduled_retried_and_failed_jobs_and_reschedules()
+        {
+            Start();
+            var table = "frm_dash_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Sql("CREATE TABLE [" + table + "] ([Id] uniqueidentifier, [ItemNo] int)");
+            var id = Guid.NewGuid();
+            Sql("INSERT INTO [" + table + "] VALUES ('" + id + "', 0), ('" + id + "', 1), ('" + Guid.NewGuid() + "', 0)");
+            var scheduled = BackgroundJob.Schedule(() => DataSync.SyncFormSafe("Site Visit"), TimeSpan.FromHours(1));
+            var failed = BackgroundJob.Enqueue(() => FailingJob());
+            var retried = BackgroundJob.Enqueue(() => RetriedJob());
+            using (new BackgroundJobServer(new BackgroundJobServerOptions { Queues = new[] { "dashboard" } }))
+            {
+                var connection = JobStorage.Current.GetConnection();
+                for (var i = 0; i < 120 && (connection.GetStateData(failed).Name != "Failed" || connection.GetStateData(retried).Name != "Scheduled"); i++)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+
+            var model = (HomeViewModel)((ViewResult)new HomeController().Index()).Model;
+
+            Assert.Equal(2, model.TotalEntries[table]);
+            var poll = model.ScheduledJobs.Single(j => j.JobId == scheduled);
+            Assert.Equal("Poll Form Entries", poll.Name);
+            Assert.True(poll.FirstRun);
+            Assert.StartsWith("in ", poll.RunAt);
+            Assert.False(model.ScheduledJobs.Single(j => j.JobId == retried).FirstRun);
+            Assert.Equal("failed for the dashboard", model.FailedJobs.Single(j => j.JobId == failed).ExceptionMessage);
+            Assert.True(model.StatsDto.Failed > 0);
+
+            var message = (ContentResult)new HomeController().Reschedule(new List<string> { failed });
+            Assert.Equal("1 job successfully rescheduled ", message.Content);
+        }
+
+        [Fact]
+        public void Plugins_in_pluginsbin_are_loaded_scheduled_and_listed()
+        {
+            Start();
+            var pluginDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pluginsbin");
+            Directory.CreateDirectory(Path.Combine(pluginDir, "Views", "Report"));
+            File.WriteAllText(Path.Combine(pluginDir, "Views", "Report", "Index.cshtml"), "<p>Report</p>");
+            var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", typeof(ISyncPlugin).Assembly.Location },
+                Path.Combine(pluginDir, "TestPlugin.dll"));
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(options, @"
+                using System;
+                using Platform.Sync.Plugins;
+                public class TestPlugin : ISyncPlugin
+                {
+                    public static void Run() { }
+                    public void Init() { }
+                    public PluginJob Schedule() { return new PluginJob { MethodCall = () => Run(), Delay = TimeSpan.FromHours(2) }; }
+                    public PluginJob AddRecurring() { return new PluginJob { RecurringJobId = ""test-plugin"", MethodCall = () => Run(), CronExpression = ""0 3 * * *"" }; }
+                }
+                public class ReportController : ISyncPluginController
+                {
+                    public string Name { get { return ""Reports""; } }
+                }");
+            Assert.Empty(compiled.Errors);
+
+            PluginExecutor.LoadSyncPlugins();
+            PluginExecutor.ExecuteSyncPlugins();
+
+            var controller = Assert.Single(PluginExecutor.Controllers);
+            Assert.Equal("Reports", controller.Name);
+            Assert.Equal("Report", controller.ControllerName);
+            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Views", "Report", "Index.cshtml")));
+            Assert.Contains(JobStorage.Current.GetConnection().GetRecurringJobs(), j => j.Id == "test-plugin");
+            var monitoring = JobStorage.Current.GetMonitoringApi();
+            Assert.Contains(monitoring.ScheduledJobs(0, 1000), j => j.Value.Job != null && j.Value.Job.Type.Name == "TestPlugin");
+        }
+    }
+}

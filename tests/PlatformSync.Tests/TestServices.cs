@@ -1,0 +1,84 @@
+using System;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.IO;
+using Platform.Integration;
+using Platform.ServiceModel.External;
+using Platform.Sync;
+using ServiceStack.OrmLite;
+using ServiceStack.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PlatformSync.Tests
+{
+    /// <summary>
+    /// Opens the program's databases and Hangfire storage as the app host does (the services of
+    /// scripts/services.sh must run), and fills the Platform stand-in's data folder.
+    /// </summary>
+    public static class TestServices
+    {
+        private static bool started;
+
+        public static void Start()
+        {
+            if (started) return;
+            PlatformSyncAppHost.ConfigureDatabases();
+            PlatformSyncAppHost.ConfigureHangfire();
+            started = true;
+        }
+
+        public static void Sql(string sql)
+        {
+            Start();
+            PlatformSyncAppHost.DataDbFactory.Run(conn =>
+            {
+                using (var cmd = new SqlCommand(sql, (SqlConnection)((OrmLiteConnection)conn).DbConnection))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            });
+        }
+
+        public static Rows Rows(string table, string sql)
+        {
+            Rows rows = null;
+            PlatformSyncAppHost.DataDbFactory.Run(conn => rows = ((SqlConnection)((OrmLiteConnection)conn).DbConnection).GenRows(table, sql));
+            return rows;
+        }
+
+        public static string PlatformData(params string[] path)
+        {
+            var full = Path.Combine(ConfigurationManager.AppSettings["PlatformDataFolder"], Path.Combine(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            return full;
+        }
+
+        public static void PublishForm(FormScreenDto design)
+        {
+            File.WriteAllText(PlatformData("forms", design.Id.ToString("D") + ".json"), JsonSerializer.SerializeToString(design));
+        }
+
+        public static void PublishEntry(FormEntryDto entry)
+        {
+            File.WriteAllText(PlatformData("entries", entry.Id.ToString("D") + ".json"), JsonSerializer.SerializeToString(entry));
+        }
+
+        public static FormScreenFieldDto Field(string name, FormElementType type, bool hasGeo = false, string parent = null)
+        {
+            return new FormScreenFieldDto { Name = name, Type = type, HasGeo = hasGeo, Parent = parent };
+        }
+
+        public static FormEntryAnswerDto Answer(string name, string value, params FormEntryAnswerDto[] answers)
+        {
+            return new FormEntryAnswerDto { Name = name, Value = value, Answers = answers.Length > 0 ? new FormEntryAnswerDtos().Also(a => a.AddRange(answers)) : null };
+        }
+
+        private static T Also<T>(this T item, Action<T> action)
+        {
+            action(item);
+            return item;
+        }
+    }
+}
