@@ -27,7 +27,7 @@ public static class Example
         var names = xml != null ? xml.Elements().Select(e => e.Name.LocalName).Distinct() : entry.AnswersJson.Keys;
         foreach (var name in names.ToList())
         {
-            var hasChildren = xml != null ? xml.Element(name).HasElements : "[{".Contains(entry.AnswersJson[name].TrimStart()[0]);
+            var hasChildren = xml != null ? xml.Element(name).HasElements : "[{".IndexOf((entry.AnswersJson[name] ?? "").TrimStart().FirstOrDefault()) >= 0;
             if (!hasChildren)
             {
                 Console.WriteLine("{0} = {1}", name, entry.GetAnswer(name));
