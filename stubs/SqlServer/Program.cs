@@ -40,7 +40,7 @@ namespace SqlServerStandIn
 
         public static string ConnectionString(string pg, string database)
         {
-            return new NpgsqlConnectionStringBuilder(pg) { Database = database, Timezone = "UTC" }.ConnectionString;
+            return new NpgsqlConnectionStringBuilder(pg) { Database = database, Timezone = "UTC", IncludeErrorDetail = true }.ConnectionString;
         }
 
         /// <summary>Creates the database when missing. In it, integers convert to boolean implicitly, so

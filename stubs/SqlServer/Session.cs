@@ -267,7 +267,8 @@ namespace SqlServerStandIn
         /// <summary>The SQL Server type of a PostgreSQL result column (Npgsql's type name with facets).</summary>
         static Column ColumnOf(string name, string pgType)
         {
-            var m = Regex.Match(pgType, @"\((\d+)(?:,(\d+))?\)");
+            if (name == "?column?") name = ""; // an unnamed expression
+            var m = Regex.Match(pgType, @"\((\d+)(?:,\s*(\d+))?\)");
             var a = m.Success ? int.Parse(m.Groups[1].Value) : -1;
             var b = m.Success && m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
             if (pgType == "integer") return new Column(name, SqlKind.Int);
