@@ -24,7 +24,7 @@ namespace PlatformSync.Tests
     public class DashboardTests
     {
         /// <summary>
-        /// Signs in on the started site (scripts/start.sh), as a browser does.
+        /// Signs in on the started site, as a browser does.
         /// </summary>
         [Theory]
         [InlineData("admin@example.com", "change-me", true)]
@@ -32,45 +32,22 @@ namespace PlatformSync.Tests
         [InlineData("", "change-me", false)]
         public void Sign_in_accepts_only_a_listed_user_and_password(string email, string password, bool signedIn)
         {
-            var site = "http://127.0.0.1:8080/";
             var cookies = new CookieContainer();
-            var asked = Send(site + "Home/Index", null, cookies);
-            Assert.Equal(HttpStatusCode.Found, asked.StatusCode);
-            Assert.Contains("/Account/LogOn", asked.Headers["Location"]);
+            var asked = Http(Site + "Home/Index", null, cookies);
+            Assert.Equal(HttpStatusCode.Found, asked.Item1);
+            Assert.Contains("/Account/LogOn", asked.Item2);
 
-            var answer = Send(site + "Account/LogOn?returnUrl=%2FHome%2FIndex", "Email=" + Uri.EscapeDataString(email) + "&Password=" + password, cookies);
+            var answer = Http(Site + "Account/LogOn?returnUrl=%2FHome%2FIndex", "Email=" + Uri.EscapeDataString(email) + "&Password=" + password, cookies);
 
             if (signedIn)
             {
-                Assert.Equal("/Home/Index", answer.Headers["Location"]);
-                Assert.Contains("Form tables", new StreamReader(Send(site + "Home/Index", null, cookies).GetResponseStream()).ReadToEnd());
+                Assert.Equal("/Home/Index", answer.Item2);
+                Assert.Contains("Form tables", Http(Site + "Home/Index", null, cookies).Item3);
             }
             else
             {
-                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-                Assert.Contains("Incorrect user name or password.", new StreamReader(answer.GetResponseStream()).ReadToEnd());
-            }
-        }
-
-        private static HttpWebResponse Send(string url, string form, CookieContainer cookies)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(url);
-            request.AllowAutoRedirect = false;
-            request.CookieContainer = cookies;
-            request.Timeout = 120000;
-            if (form != null)
-            {
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (var writer = new StreamWriter(request.GetRequestStream())) writer.Write(form);
-            }
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                return (HttpWebResponse)ex.Response;
+                Assert.Equal(HttpStatusCode.OK, answer.Item1);
+                Assert.Contains("Incorrect user name or password.", answer.Item3);
             }
         }
 

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
+using System.Net;
 using Platform.Integration;
 using Platform.ServiceModel.External;
 using Platform.Sync;
+using Platform.Sync.Utils;
 using ServiceStack.OrmLite;
 using ServiceStack.Text;
 using Xunit;
@@ -21,9 +24,16 @@ namespace PlatformSync.Tests
     {
         private static bool started;
 
+        /// <summary>
+        /// The settings as Configs holds them, taken before System.Web replaces the config system.
+        /// </summary>
+        public static readonly NameValueCollection Settings = ConfigurationManager.AppSettings;
+        public static readonly ConnectionStringSettingsCollection ConnectionStrings = ConfigurationManager.ConnectionStrings;
+
         public static void Start()
         {
             if (started) return;
+            Configs.ProviderId.ToString();
             PlatformSyncAppHost.ConfigureDatabases();
             PlatformSyncAppHost.ConfigureHangfire();
             started = true;
@@ -50,7 +60,7 @@ namespace PlatformSync.Tests
 
         public static string PlatformData(params string[] path)
         {
-            var full = Path.Combine(ConfigurationManager.AppSettings["PlatformDataFolder"], Path.Combine(path));
+            var full = Path.Combine(Settings["PlatformDataFolder"], Path.Combine(path));
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             return full;
         }
@@ -63,6 +73,39 @@ namespace PlatformSync.Tests
         public static void PublishEntry(FormEntryDto entry)
         {
             File.WriteAllText(PlatformData("entries", entry.Id.ToString("D") + ".json"), JsonSerializer.SerializeToString(entry));
+        }
+
+        public const string Site = "http://127.0.0.1:8080/";
+
+        /// <summary>
+        /// A request to the started site (scripts/start.sh); a form or JSON body makes it a POST.
+        /// </summary>
+        public static Tuple<HttpStatusCode, string, string> Http(string url, string form, CookieContainer cookies = null, string contentType = "application/x-www-form-urlencoded")
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.AllowAutoRedirect = false;
+            request.CookieContainer = cookies ?? new CookieContainer();
+            request.Timeout = 120000;
+            if (form != null)
+            {
+                request.Method = "POST";
+                request.ContentType = contentType;
+                using (var writer = new StreamWriter(request.GetRequestStream())) writer.Write(form);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                response = (HttpWebResponse)ex.Response;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return Tuple.Create(response.StatusCode, response.Headers["Location"], reader.ReadToEnd());
+            }
         }
 
         public static FormScreenFieldDto Field(string name, FormElementType type, bool hasGeo = false, string parent = null)

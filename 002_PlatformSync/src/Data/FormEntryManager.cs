@@ -360,6 +360,11 @@ namespace Platform.Sync.Data
                                         else
                                         {
                                               bulkCopy.ColumnMappings.Add(field.Name, $"[{colName}]");
+                                              // A media field's geo columns, filled when StoreMediaGeoValues is on.
+                                              for (int ctr = 0; field.HasGeo && Utils.Configs.StoreMediaGeoValues && ctr < geoPointCols.Length; ctr++)
+                                              {
+                                                    bulkCopy.ColumnMappings.Add($"{field.Name}{geoPointCols[ctr]}", $"[{colName}{geoPointCols[ctr]}]");
+                                              }
                                         }
                                   }
                             }

@@ -75,7 +75,7 @@ namespace Platform.Sync.Plugins
                     // Registering with BuildManager lets views compile against types from the
                     // plugin.
                     BuildManager.AddReferencedAssembly(assembly);
-                    BuildManager.AddCompilationDependency(assembly.FullName);
+                    typeof(BuildManager).GetMethod("AddCompilationDependency")?.Invoke(null, new object[] { assembly.FullName });
 
 
                     assembly.GetTypes().Where(type => typeof(ISyncPluginController).IsAssignableFrom(type)).ToList()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using Platform.Sync.Models;
 
@@ -9,6 +10,8 @@ namespace Platform.Sync.Utils
   /// </summary>
   public static class Configs
   {
+    private static readonly NameValueCollection AppSettings = ConfigurationManager.AppSettings;
+
     public static Guid ServerId { get { return Guid.Parse(Setting("ServerId")); } }
     public static Guid SecretKey { get { return Guid.Parse(Setting("SecretKey")); } }
     public static string SyncSelfUrl { get { return Setting("SyncSelfUrl"); } }
@@ -29,7 +32,7 @@ namespace Platform.Sync.Utils
 
     private static string Setting(string name)
     {
-      return ConfigurationManager.AppSettings[name];
+      return AppSettings[name];
     }
   }
 }
