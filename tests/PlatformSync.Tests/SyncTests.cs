@@ -76,7 +76,7 @@ namespace PlatformSync.Tests
             var error = Assert.Throws<Exception>(() => new MediaFileManager().DownloadMediaFile(missing, Path.GetTempPath()));
             Assert.StartsWith("Unable to download media file", error.Message);
 
-            var settings = Settings;
+            var settings = (NameValueCollection)typeof(Configs).GetField("AppSettings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
             var key = settings["IntegrationKey"];
             settings["IntegrationKey"] = "wrong-key";
