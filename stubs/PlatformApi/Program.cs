@@ -29,8 +29,7 @@
 //   GET  /api/billing/sync         SyncBillingDto's fields -> {"Enabled":false,"VerboseLogging":false}
 //        (unpaid). Nothing at start makes it paid; only a test's own call does:
 //   POST /test/billing             body {"Enabled":true,"VerboseLogging":true} sets the billing answer
-//        (false sets it back); GET /test/billing shows the answer, the number of billing calls and the
-//        last call's parameters.
+//        (false sets it back).
 // The three /api/v1 and /api/v2 endpoints refuse an IntegrationKey other than --key with HTTP 401 and
 // {"ResponseStatus":{"ErrorCode":"Unauthorized","Message":".."}}. Any other path answers 404.
 using System.Globalization;
@@ -49,8 +48,6 @@ public static class Program
     private static readonly object BillingLock = new();
     private static bool billingEnabled;
     private static bool billingVerbose;
-    private static int billingCalls;
-    private static Dictionary<string, string> lastBillingQuery = new();
 
     private static readonly Regex WcfDate = new(@"^\\?/Date\((-?\d+)([+-]\d{4})?\)\\?/$", RegexOptions.CultureInvariant);
 
@@ -126,7 +123,7 @@ public static class Program
                 "/api/v2/screen/form" => get ? Form(query) : NotAllowed(),
                 "/api/v1/mediafile" => get ? Media(query) : NotAllowed(),
                 "/api/billing/sync" => get ? Billing(query) : NotAllowed(),
-                "/test/billing" => request.HttpMethod == "POST" ? SetBilling(request) : get ? ShowBilling() : NotAllowed(),
+                "/test/billing" => request.HttpMethod == "POST" ? SetBilling(request) : NotAllowed(),
                 _ => Error(404, "NotFound", $"No endpoint at {request.Url.AbsolutePath}"),
             };
         }
@@ -253,11 +250,6 @@ public static class Program
         QueryGuid(query, "Guid");
         QueryGuid(query, "ServerId");
         QueryDate(query, "ActivationDate");
-        lock (BillingLock)
-        {
-            billingCalls++;
-            lastBillingQuery = new Dictionary<string, string>(query, StringComparer.OrdinalIgnoreCase);
-        }
         return BillingAnswer();
     }
 
@@ -285,24 +277,6 @@ public static class Program
             }
         }
         return BillingAnswer();
-    }
-
-    private static Reply ShowBilling()
-    {
-        lock (BillingLock)
-        {
-            return JsonReply(200, w =>
-            {
-                w.WriteStartObject();
-                w.WriteBoolean("Enabled", billingEnabled);
-                w.WriteBoolean("VerboseLogging", billingVerbose);
-                w.WriteNumber("Calls", billingCalls);
-                w.WriteStartObject("LastRequest");
-                foreach (var pair in lastBillingQuery) w.WriteString(pair.Key, pair.Value);
-                w.WriteEndObject();
-                w.WriteEndObject();
-            });
-        }
     }
 
     private static Reply BillingAnswer()

@@ -30,12 +30,10 @@ namespace ServiceStack.WebHost.Endpoints
 
         protected AppHostBase(string serviceName, params Assembly[] assembliesWithServices)
         {
-            ServiceName = serviceName;
             serviceAssemblies = assembliesWithServices;
         }
 
         public static AppHostBase Instance { get; private set; }
-        public string ServiceName { get; private set; }
         internal List<MethodInfo> ServiceMethods { get; private set; }
 
         public abstract void Configure();

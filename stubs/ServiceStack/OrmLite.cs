@@ -113,7 +113,6 @@ namespace ServiceStack.OrmLite
             if (value is string || value is Guid) return "'" + value.ToString().Replace("'", "''") + "'";
             if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
             if (value is bool) return (bool)value ? "1" : "0";
-            if (value is Enum) return "'" + value + "'";
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 

@@ -67,11 +67,7 @@ namespace ServiceStack.ServiceClient.Web
         {
             if (value is DateTime) return ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
             if (value is bool) return (bool)value ? "true" : "false";
-            if (value is string || value is Guid || value is Enum || value is IConvertible)
-            {
-                return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-            return JsonSerializer.SerializeToString(value, value.GetType());
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         public void Dispose()

@@ -115,13 +115,13 @@ namespace PlatformSync.Tests
 
         public static FormEntryAnswerDto Answer(string name, string value, params FormEntryAnswerDto[] answers)
         {
-            return new FormEntryAnswerDto { Name = name, Value = value, Answers = answers.Length > 0 ? new FormEntryAnswerDtos().Also(a => a.AddRange(answers)) : null };
-        }
-
-        private static T Also<T>(this T item, Action<T> action)
-        {
-            action(item);
-            return item;
+            var answer = new FormEntryAnswerDto { Name = name, Value = value };
+            if (answers.Length > 0)
+            {
+                answer.Answers = new FormEntryAnswerDtos();
+                answer.Answers.AddRange(answers);
+            }
+            return answer;
         }
     }
 }
