@@ -138,10 +138,7 @@ namespace PlatformSync.Tests
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Views", "Report", "Index.cshtml")));
             Assert.Contains(JobStorage.Current.GetConnection().GetRecurringJobs(), j => j.Id == "test-plugin");
             var monitoring = JobStorage.Current.GetMonitoringApi();
-            var pluginJobs = monitoring.ScheduledJobs(0, 1000).Where(j => j.Value.Job != null && j.Value.Job.Type.Name == "TestPlugin").ToList();
-            Assert.NotEmpty(pluginJobs);
-            // The dashboard cannot read a job of a type loaded from pluginsbin back (see the issue notes).
-            pluginJobs.ForEach(j => BackgroundJob.Delete(j.Key));
+            Assert.Contains(monitoring.ScheduledJobs(0, 1000), j => j.Value.Job != null && j.Value.Job.Type.Name == "TestPlugin");
         }
     }
 }
