@@ -31,4 +31,5 @@ http {
 }
 CONF
 nginx -c "$RUN/nginx.conf"
+for i in $(seq 1 100); do (echo > /dev/tcp/127.0.0.1/9090) 2>/dev/null && break; sleep 0.3; done
 echo "Platform Sync: http://127.0.0.1:8080/"

@@ -104,10 +104,10 @@ namespace PlatformSync.Tests
         public void Plugins_in_pluginsbin_are_loaded_scheduled_and_listed()
         {
             Start();
-            // ASP.NET gives the application a dynamic directory, where the plug-ins are copied.
+            // ASP.NET gives the application a dynamic directory, where the plug-ins are copied;
+            // Mono's does not exist yet in the pre-start phase.
             if (AppDomain.CurrentDomain.DynamicDirectory == null)
-                AppDomain.CurrentDomain.SetDynamicBase(Path.Combine(Path.GetTempPath(), "platformsync-dynamic"));
-            Directory.CreateDirectory(AppDomain.CurrentDomain.DynamicDirectory);
+                AppDomain.CurrentDomain.SetDynamicBase(Path.Combine(Path.GetTempPath(), "platformsync-dynamic-" + Guid.NewGuid()));
             var pluginDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pluginsbin");
             Directory.CreateDirectory(Path.Combine(pluginDir, "Views", "Report"));
             File.WriteAllText(Path.Combine(pluginDir, "Views", "Report", "Index.cshtml"), "<p>Report</p>");

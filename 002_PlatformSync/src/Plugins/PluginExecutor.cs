@@ -50,6 +50,9 @@ namespace Platform.Sync.Plugins
             {
             }
 
+            // Mono's ASP.NET creates the dynamic directory later than the pre-start phase.
+            if (assemblyFiles.Length > 0) Directory.CreateDirectory(AppDomain.CurrentDomain.DynamicDirectory);
+
             foreach (var file in assemblyFiles)
             {
                 // The dll is loaded from a copy in the dynamic directory, so the file in
