@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Platform.ServiceModel.External;
 using ServiceStack.Text;
 using Xunit;
+using static PlatformSync.Tests.TestServices;
 
 namespace PlatformSync.Tests
 {
@@ -23,13 +24,6 @@ namespace PlatformSync.Tests
             var design = new FormScreenDto { Fields = new FormScreenFieldDtos() };
             design.Fields.AddRange(fields);
             return design;
-        }
-
-        private static FormEntryAnswerDto Answer(string name, string value, params FormEntryAnswerDto[] answers)
-        {
-            var sub = answers.Length == 0 ? null : new FormEntryAnswerDtos();
-            sub?.AddRange(answers);
-            return new FormEntryAnswerDto { Name = name, Value = value, Answers = sub };
         }
 
         [Theory]
@@ -151,9 +145,9 @@ namespace PlatformSync.Tests
         public void ExtractAnswerValues_gives_one_dictionary_per_repeat_occurrence()
         {
             // The answers carry no type: the design decides that "items" is a repeat group.
-            var design = Design(new FormScreenFieldDto { Name = "name", Type = FormElementType.Text },
-                new FormScreenFieldDto { Name = "items", Type = FormElementType.RepeatGroup },
-                new FormScreenFieldDto { Name = "qty", Type = FormElementType.Integer });
+            var design = Design(Field("name", FormElementType.Text),
+                Field("items", FormElementType.RepeatGroup),
+                Field("qty", FormElementType.Integer));
             var answers = new FormEntryAnswerDtos
             {
                 Answer("name", "Ann"), Answer("name", "Bob"),
@@ -192,8 +186,8 @@ namespace PlatformSync.Tests
         [InlineData("nope", false, FormElementType.Text)]
         public void IsAnswerField_matches_any_case_and_excludes_repeat_groups(string name, bool expected, FormElementType expectedType)
         {
-            var design = Design(new FormScreenFieldDto { Name = "age", Type = FormElementType.Integer },
-                new FormScreenFieldDto { Name = "items", Type = FormElementType.RepeatGroup });
+            var design = Design(Field("age", FormElementType.Integer),
+                Field("items", FormElementType.RepeatGroup));
 
             Assert.Equal(expected, HelperFunctions.IsAnswerField(name, design, out var type));
             Assert.Equal(expectedType, type);
@@ -205,8 +199,8 @@ namespace PlatformSync.Tests
         [InlineData("Photo", false, false)]
         public void IsMediaType_is_true_for_media_fields_and_reports_their_geo_flag(string name, bool expected, bool expectedGeo)
         {
-            var design = Design(new FormScreenFieldDto { Name = "photo", Type = FormElementType.Image, HasGeo = true },
-                new FormScreenFieldDto { Name = "place", Type = FormElementType.GeoPoint, HasGeo = true });
+            var design = Design(Field("photo", FormElementType.Image, true),
+                Field("place", FormElementType.GeoPoint, true));
 
             Assert.Equal(expected, HelperFunctions.IsMediaType(name, design, out var hasGeo));
             Assert.Equal(expectedGeo, hasGeo);
