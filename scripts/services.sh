@@ -1,12 +1,13 @@
 #!/bin/bash
 # Starts (or stops) the services the program and its tests use on this machine: PostgreSQL, the
-# SQL Server stand-in (stubs/SqlServer) and the Platform API stand-in (stubs/PlatformApi).
+# SQL Server stand-in (stubs/SqlServer), the Platform API stand-in (stubs/PlatformApi) and an SMTP
+# server (Debian's python3-aiosmtpd) that keeps each message as a file under $RUN/mail/new/.
 # Usage: scripts/services.sh start|stop   (build first: dotnet build PlatformSync.sln)
 set -e
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${PLATFORMSYNC_RUN:-/tmp/platformsync-run}
 PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
-PG_PORT=54329; TDS_PORT=14330; API_PORT=18089
+PG_PORT=54329; TDS_PORT=14330; API_PORT=18089; SMTP_PORT=10025
 INTEGRATION_KEY=local-integration-key
 
 wait_port() {
@@ -27,12 +28,17 @@ start() {
   nohup dotnet "$ROOT/stubs/PlatformApi/bin/Debug/net10.0/PlatformApiStandIn.dll" --port $API_PORT \
     --data "$RUN/platform-data" --key $INTEGRATION_KEY > "$RUN/platformapi.log" 2>&1 &
   echo $! > "$RUN/platformapi.pid"
+  # The Mailbox handler creates its Maildir; it refuses a folder that exists but is not one.
+  nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$SMTP_PORT -c aiosmtpd.handlers.Mailbox "$RUN/mail" \
+    > "$RUN/smtp.log" 2>&1 &
+  echo $! > "$RUN/smtp.pid"
   wait_port $TDS_PORT
   wait_port $API_PORT
+  wait_port $SMTP_PORT
 }
 
 stop() {
-  for name in sqlserver platformapi; do
+  for name in sqlserver platformapi smtp; do
     [ -f "$RUN/$name.pid" ] && kill "$(cat "$RUN/$name.pid")" 2>/dev/null || true
     rm -f "$RUN/$name.pid"
   done

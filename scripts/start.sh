@@ -9,8 +9,11 @@ dotnet build PlatformSync.sln
 bash scripts/stop.sh
 bash scripts/services.sh start
 export MONO_IOMAP=all
-(cd 002_PlatformSync && nohup fastcgi-mono-server4 /applications=/:"$ROOT/002_PlatformSync" \
-  /socket=tcp:127.0.0.1:9090 > "$RUN/fastcgi.log" 2>&1 & echo $! > "$RUN/fastcgi.pid")
+cd 002_PlatformSync
+nohup fastcgi-mono-server4 /applications=/:"$ROOT/002_PlatformSync" /socket=tcp:127.0.0.1:9090 \
+  > "$RUN/fastcgi.log" 2>&1 &
+echo $! > "$RUN/fastcgi.pid"
+cd "$ROOT"
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1;
 pid $RUN/nginx.pid;

@@ -3,6 +3,6 @@
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${PLATFORMSYNC_RUN:-/tmp/platformsync-run}
 [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null
-pkill -f "socket=tcp:127.0.0.1:9090"
+[ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null
 rm -f "$RUN/fastcgi.pid"
 bash "$ROOT/scripts/services.sh" stop

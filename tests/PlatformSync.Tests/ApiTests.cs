@@ -3,8 +3,12 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Hangfire;
+using Hangfire.PostgreSql;
 using Platform.Integration.DTO;
 using Platform.ServiceModel.External;
+using Platform.Sync.Data;
 using Platform.Sync.Utils;
 using ServiceStack.Text;
 using Xunit;
@@ -42,9 +46,24 @@ namespace PlatformSync.Tests
             Assert.False(read.Enabled);
             Assert.Equal(typeof(Platform.Sync.PlatformSyncAppHost).Assembly.GetName().Version.ToString(), read.Version);
 
-            var body = "{\"ServerId\":\"" + Configs.ServerId + "\",\"SecretKey\":\"" + Configs.SecretKey + "\",\"Enabled\":false,\"Verbose\":true}";
-            Assert.True(Api<AdminSettingsResponse>("/v1/admin", "", body).Verbose);
-            Assert.True(Api<AdminSettingsResponse>("/v1/admin", Keys).Verbose);
+            // Billing answers unpaid: Enabled stays false, Verbose is set.
+            var body = "{\"ServerId\":\"" + Configs.ServerId + "\",\"SecretKey\":\"" + Configs.SecretKey + "\",\"Enabled\":true,\"Verbose\":true}";
+            var set = Api<AdminSettingsResponse>("/v1/admin", "", body);
+            Assert.False(set.Enabled);
+            Assert.True(set.Verbose);
+            read = Api<AdminSettingsResponse>("/v1/admin", Keys);
+            Assert.False(read.Enabled);
+            Assert.True(read.Verbose);
+            try
+            {
+                SetBilling(true);
+                Assert.True(Api<AdminSettingsResponse>("/v1/admin", "", body).Enabled);
+                Assert.False(Api<AdminSettingsResponse>("/v1/admin", "", body.Replace("\"Enabled\":true", "\"Enabled\":false")).Enabled);
+            }
+            finally
+            {
+                SetBilling(false);
+            }
 
             var refused = Api<AdminSettingsResponse>("/v1/admin", "ServerId=" + Configs.ServerId + "&SecretKey=" + Guid.NewGuid(), body.Replace("true", "false"));
             Assert.Equal("Unauthorized", refused.ResponseStatus.ErrorCode);
@@ -55,17 +74,26 @@ namespace PlatformSync.Tests
         [Fact]
         public void Logs_give_the_kinds_asked_for()
         {
-            var url = "http://media.example/" + Guid.NewGuid();
-            SiteSql("SiteControlDb", "INSERT INTO [MediaRetryAttempts] ([Url], [Attempt], [ExceptionLog], [LastAttempt]) VALUES (N'" + url + "', 3, N'timeout', '" + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + "')");
+            // The site's job server runs a media download that fails: the Platform lacks the file.
+            var missing = new MediaFile { EntryId = Guid.NewGuid(), Filename = "none.jpg" };
+            new BackgroundJobClient(new PostgreSqlStorage(ConnectionStrings["SiteHangfireDb"].ConnectionString))
+                .Enqueue(() => new MediaFileManager().DownloadMediaFile(missing, Path.GetTempPath()));
             var logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Settings["SiteFolder"], "App_Data", "logs", "sync.log");
             Directory.CreateDirectory(Path.GetDirectoryName(logFile));
             File.AppendAllText(logFile, "a line for the logs api" + Environment.NewLine);
 
-            var logs = Api<LogResponse>("/v1/logs", Keys + "&TextLogs=true&FailedMediaLogs=true&StartDate=" + DateTime.UtcNow.AddHours(-1).ToString("o"));
+            LogResponse logs = null;
+            for (var i = 0; i < 120 && (logs == null || !logs.MediaLogs.Any(m => m.Url.Contains(missing.EntryId.ToString()))); i++)
+            {
+                Thread.Sleep(500);
+                logs = Api<LogResponse>("/v1/logs", Keys + "&TextLogs=true&FailedMediaLogs=true&StartDate=" + DateTime.UtcNow.AddHours(-1).ToString("o"));
+            }
 
             Assert.Null(logs.ErrorMessage);
             Assert.Contains("a line for the logs api", logs.TextLogs);
-            Assert.Equal(3, logs.MediaLogs.Single(m => m.Url == url).Attempt);
+            var media = logs.MediaLogs.Single(m => m.Url.Contains(missing.EntryId.ToString()));
+            Assert.Equal(1, media.Attempt);
+            Assert.Contains("404", media.Exception);
             Assert.Null(logs.HFLogs);
             Assert.NotNull(Api<LogResponse>("/v1/logs", Keys + "&HFLogs=true").HFLogs);
             Assert.NotNull(Api<LogResponse>("/v1/logs", "TextLogs=true").ErrorMessage);

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Mail;
+using System.Text;
 using System.Threading;
 using System.Web.Mvc;
 using Hangfire;
@@ -12,6 +14,7 @@ using Microsoft.CSharp;
 using Platform.Sync.Attributes;
 using Platform.Sync.Controllers;
 using Platform.Sync.Data;
+using Platform.Sync.Emailer;
 using Platform.Sync.Plugins;
 using Xunit;
 using static PlatformSync.Tests.TestServices;
@@ -139,6 +142,23 @@ namespace PlatformSync.Tests
             Assert.Contains(JobStorage.Current.GetConnection().GetRecurringJobs(), j => j.Id == "test-plugin");
             var monitoring = JobStorage.Current.GetMonitoringApi();
             Assert.Contains(monitoring.ScheduledJobs(0, 1000), j => j.Value.Job != null && j.Value.Job.Type.Name == "TestPlugin");
+        }
+
+        [Fact]
+        public void ServerEmailer_sends_the_message_with_its_attachment_and_refuses_a_missing_file()
+        {
+            var subject = "Sync report " + Guid.NewGuid();
+            var attachment = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid() + ".csv");
+            File.WriteAllText(attachment, "Id,Count\n1,2\n");
+            var emailer = new ServerEmailer();
+
+            Assert.Throws<FileNotFoundException>(() => emailer.SendEmail(new MailMessage("sync@example.com", "admin@example.com", subject, "none"), new[] { attachment + ".none" }));
+            Assert.True(emailer.SendEmail(new MailMessage("sync@example.com", "admin@example.com", subject, "The report"), new[] { attachment }));
+
+            var message = Assert.Single(Directory.GetFiles(Path.Combine(Settings["MailFolder"], "new")).Select(File.ReadAllText), m => m.Contains(subject));
+            Assert.Contains("Subject: " + subject, message);
+            Assert.Contains(Path.GetFileName(attachment), message);
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Id,Count\n1,2\n")), message);
         }
     }
 }

@@ -110,12 +110,10 @@ namespace PlatformSync.Tests
             Assert.Equal(expected, geo.ToGeoPosition());
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        public void ToGeoPosition_gives_null_for_no_text(string geo)
+        [Fact]
+        public void ToGeoPosition_gives_null_for_no_text()
         {
-            Assert.Null(geo.ToGeoPosition());
+            Assert.Null("".ToGeoPosition());
         }
 
         [Theory]

@@ -11,7 +11,6 @@ using Platform.Sync;
 using Platform.Sync.Data;
 using Platform.Sync.Models;
 using Platform.Sync.Utils;
-using ServiceStack.ServiceClient.Web;
 using Xunit;
 using static PlatformSync.Tests.StorageTests;
 using static PlatformSync.Tests.TestServices;
@@ -69,12 +68,15 @@ namespace PlatformSync.Tests
         }
 
         [Fact]
-        public void A_missing_media_file_or_a_refused_key_fails()
+        public void A_missing_media_file_fails_and_counts_its_attempts_and_a_refused_key_fails()
         {
             Start();
             var missing = new MediaFile { EntryId = Guid.NewGuid(), Filename = "none.jpg" };
             var error = Assert.Throws<Exception>(() => new MediaFileManager().DownloadMediaFile(missing, Path.GetTempPath()));
             Assert.StartsWith("Unable to download media file", error.Message);
+            Assert.Throws<Exception>(() => new MediaFileManager().DownloadMediaFile(missing, Path.GetTempPath()));
+            var attempts = DataSync.GetFailedMediaFileAttempts(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
+            Assert.Equal(2, attempts.Single(m => m.Url.Contains(missing.EntryId.ToString())).Attempt);
 
             var settings = (NameValueCollection)typeof(Configs).GetField("AppSettings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
@@ -117,14 +119,6 @@ namespace PlatformSync.Tests
             finally
             {
                 SetBilling(false);
-            }
-        }
-
-        private static void SetBilling(bool paid)
-        {
-            using (var client = new JsonServiceClient(Configs.SyncBillingUrl))
-            {
-                client.Send<SyncBillingDtoResponse>("POST", "test/billing", new SyncBillingDtoResponse { Enabled = paid, VerboseLogging = paid });
             }
         }
     }

@@ -7,8 +7,10 @@ using System.Net;
 using Platform.Integration;
 using Platform.ServiceModel.External;
 using Platform.Sync;
+using Platform.Sync.Data;
 using Platform.Sync.Utils;
 using ServiceStack.OrmLite;
+using ServiceStack.ServiceClient.Web;
 using ServiceStack.Text;
 using Xunit;
 
@@ -73,6 +75,17 @@ namespace PlatformSync.Tests
         public static void PublishEntry(FormEntryDto entry)
         {
             File.WriteAllText(PlatformData("entries", entry.Id.ToString("D") + ".json"), JsonSerializer.SerializeToString(entry));
+        }
+
+        /// <summary>
+        /// Sets the Platform stand-in's billing answer; only a test does this.
+        /// </summary>
+        public static void SetBilling(bool paid)
+        {
+            using (var client = new JsonServiceClient(Configs.SyncBillingUrl))
+            {
+                client.Send<SyncBillingDtoResponse>("POST", "test/billing", new SyncBillingDtoResponse { Enabled = paid, VerboseLogging = paid });
+            }
         }
 
         public const string Site = "http://127.0.0.1:8080/";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using Hangfire;
@@ -7,6 +8,7 @@ using Platform.ServiceModel.External;
 using Platform.Sync.Attributes;
 using Platform.Sync.Utils;
 using ServiceStack;
+using ServiceStack.OrmLite;
 using ServiceStack.Text;
 
 namespace Platform.Sync.Data
@@ -61,6 +63,22 @@ namespace Platform.Sync.Data
             }
             catch (Exception e)
             {
+                // One row per Url counts the failed attempts; the logs API reads it.
+                PlatformSyncAppHost.ControlDbFactory.Run(conn =>
+                {
+                    using (var cmd = ((conn as OrmLiteConnection).DbConnection as SqlConnection).CreateCommand())
+                    {
+                        cmd.CommandText = "UPDATE [dbo].[MediaRetryAttempts] SET Attempt = Attempt + 1, ExceptionLog = @error, LastAttempt = @at WHERE Url = @url";
+                        cmd.Parameters.AddWithValue("@url", mediaFilePath);
+                        cmd.Parameters.AddWithValue("@error", e.ToString());
+                        cmd.Parameters.AddWithValue("@at", DateTime.UtcNow);
+                        if (cmd.ExecuteNonQuery() == 0)
+                        {
+                            cmd.CommandText = "INSERT INTO [dbo].[MediaRetryAttempts] (Url, Attempt, ExceptionLog, LastAttempt) VALUES (@url, 1, @error, @at)";
+                            cmd.ExecuteNonQuery();
+                        }
+                    }
+                });
                 throw new Exception($"Unable to download media file {mediaFilePath}");
             }
         }

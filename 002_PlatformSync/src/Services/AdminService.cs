@@ -1,4 +1,5 @@
 using Platform.ServiceModel.External;
+using Platform.Sync.Data;
 using Platform.Sync.Models;
 using Platform.Sync.Utils;
 using ServiceStack.ServiceInterface;
@@ -7,7 +8,8 @@ using ServiceStack.ServiceInterface.ServiceModel;
 namespace Platform.Sync.Services
 {
   /// <summary>
-  /// The Platform reads (GET) or sets (POST) the sync's Enabled and Verbose switches.
+  /// The Platform reads (GET) or sets (POST) the sync's Enabled and Verbose switches; Enabled turns
+  /// sync on only while the billing service answers paid.
   /// </summary>
   public class AdminService : Service
   {
@@ -28,7 +30,10 @@ namespace Platform.Sync.Services
 
       if (set)
       {
-        PlatformConfig.SyncConfig.Enabled = request.Enabled;
+        if (request.Enabled)
+          DataSync.InitialiseSync();
+        else
+          PlatformConfig.SyncConfig.Enabled = false;
         PlatformConfig.SyncConfig.Verbose = request.Verbose;
       }
 

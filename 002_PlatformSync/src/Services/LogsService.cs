@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlTypes;
 using System.IO;
 using Platform.Integration.DTO;
 using Platform.Sync.Data;
@@ -23,7 +24,7 @@ namespace Platform.Sync.Services
 
       try
       {
-        var endDate = request.EndDate ?? DateTime.MaxValue;
+        var endDate = request.EndDate ?? SqlDateTime.MaxValue.Value;
         if (request.TextLogs)
           response.TextLogs = File.Exists(Configs.LogFile) ? File.ReadAllText(Configs.LogFile) : string.Empty;
         if (request.HFLogs)
