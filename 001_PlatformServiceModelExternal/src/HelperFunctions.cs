@@ -313,9 +313,8 @@ namespace Platform.ServiceModel.External
                 return vValue;
             }
 
-            // An answer with no space (only one part) throws IndexOutOfRangeException here,
-            // because only empty input is checked first.
-            vStr = vStr.Split(' ')[1];
+            // An answer with no space (only one part) has no longitude and gives 0.
+            vStr = vStr.Split(' ').Skip(1).FirstOrDefault();
             if (string.IsNullOrEmpty(vStr))
             {
                 return vValue;
@@ -491,8 +490,9 @@ namespace Platform.ServiceModel.External
                         }
                     }
                 }
-                catch (Exception)
+                catch (SqlException ex) when (ex.Number == 208)
                 {
+                    // Invalid object name: the table does not exist yet.
                 }
             }
 
@@ -546,7 +546,8 @@ namespace Platform.ServiceModel.External
                 {
                     if (subAns != null)
                     {
-                        var vSubIdx = 0;
+                        // A group or step that is not a repeat stays in the current instance.
+                        var vSubIdx = idx;
                         if (vType == FormElementType.RepeatGroup)
                         {
                             // The position of this answer among siblings with the same name
@@ -623,8 +624,8 @@ namespace Platform.ServiceModel.External
 
         /// <summary>
         /// Re-sends the reader's rows one at a time to find which rows fail, recording each error
-        /// with its column values. The transaction is never committed here, so this is a diagnostic
-        /// pass; the caller owns the connection and the transaction's outcome.
+        /// with its column values. The transaction is rolled back at the end, so this is a
+        /// diagnostic pass that leaves no rows and the caller's connection free.
         /// </summary>
         public static string GetBulkCopyFailedData(this SqlConnection connection, string tableName, IDataReader dataReader)
         {
@@ -680,6 +681,11 @@ namespace Platform.ServiceModel.External
                 // Only setup or read failures reach here. Failures of individual rows are caught
                 // and logged inside the loop.
                 throw new Exception("Unable to document SqlBulkCopy errors. See inner exceptions for details.", ex);
+            }
+            finally
+            {
+                bulkCopy?.Close();
+                transaction?.Dispose();
             }
 
             return failedData.ToString();

@@ -151,12 +151,13 @@ namespace ServiceStack.OrmLite
         }
 
         /// <summary>
-        /// Updates the row whose key (Id, else the first property) matches the item's.
+        /// Updates the row whose key ([PrimaryKey], else Id, else the first property) matches the item's.
         /// </summary>
         public static void Update<T>(this IDbConnection connection, T item)
         {
             var properties = Properties(typeof(T));
-            var key = properties.FirstOrDefault(p => p.Name == "Id") ?? properties[0];
+            var key = properties.FirstOrDefault(p => p.IsDefined(typeof(DataAnnotations.PrimaryKeyAttribute), true))
+                ?? properties.FirstOrDefault(p => p.Name == "Id") ?? properties[0];
             Execute(connection, item, properties, "UPDATE [" + typeof(T).Name + "] SET " +
                 string.Join(",", properties.Where(p => p != key).Select(p => "[" + p.Name + "]=@" + p.Name)) +
                 " WHERE [" + key.Name + "]=@" + key.Name);
@@ -204,6 +205,17 @@ namespace ServiceStack.OrmLite
             return !(type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid)
                 || type == typeof(DateTime) || type == typeof(decimal));
         }
+    }
+}
+
+namespace ServiceStack.DataAnnotations
+{
+    /// <summary>
+    /// Marks the property that Update keys on.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class PrimaryKeyAttribute : Attribute
+    {
     }
 }
 

@@ -129,8 +129,24 @@ namespace PlatformSync.Tests
                 public class ReportController : ISyncPluginController
                 {
                     public string Name { get { return ""Reports""; } }
+                }
+                public abstract class PluginBase : ISyncPlugin
+                {
+                    public void Init() { }
+                    public abstract PluginJob Schedule();
+                    public PluginJob AddRecurring() { return null; }
+                }
+                public abstract class ControllerBase : ISyncPluginController
+                {
+                    public abstract string Name { get; }
                 }");
             Assert.Empty(compiled.Errors);
+            // A plug-in whose base class is in an assembly that pluginsbin lacks is skipped.
+            var missing = Path.Combine(Path.GetTempPath(), "MissingBase-" + Guid.NewGuid() + ".dll");
+            Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(new string[0], missing),
+                "public class MissingBase { }").Errors);
+            Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(new[] { missing }, Path.Combine(pluginDir, "BrokenPlugin.dll")),
+                "public class BrokenPlugin : MissingBase { }").Errors);
 
             PluginExecutor.LoadSyncPlugins();
             PluginExecutor.ExecuteSyncPlugins();

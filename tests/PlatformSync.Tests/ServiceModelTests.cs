@@ -145,11 +145,11 @@ namespace PlatformSync.Tests
             // The answers carry no type: the design decides that "items" is a repeat group.
             var design = Design(Field("name", FormElementType.Text),
                 Field("items", FormElementType.RepeatGroup),
-                Field("qty", FormElementType.Integer));
+                Field("qty", FormElementType.Integer), Field("more", FormElementType.Step), Field("note", FormElementType.Text));
             var answers = new FormEntryAnswerDtos
             {
                 Answer("name", "Ann"), Answer("name", "Bob"),
-                Answer("items", null, Answer("qty", "3")), Answer("items", null, Answer("qty", "5")),
+                Answer("items", null, Answer("qty", "3")), Answer("items", null, Answer("qty", "5"), Answer("more", null, Answer("note", "late"))),
             };
             var values = new List<Dictionary<string, string>> { new Dictionary<string, string>() };
 
@@ -157,7 +157,7 @@ namespace PlatformSync.Tests
 
             Assert.Equal(2, values.Count);
             Assert.Equal(new Dictionary<string, string> { { "name", "Ann" }, { "qty", "3" } }, values[0]);
-            Assert.Equal(new Dictionary<string, string> { { "qty", "5" } }, values[1]);
+            Assert.Equal(new Dictionary<string, string> { { "qty", "5" }, { "note", "late" } }, values[1]);
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using Platform.ServiceModel.External;
@@ -89,10 +90,43 @@ namespace PlatformSync.Tests
             new FormEntryManager(wider).CreateOrUpdateTable(table);
             Assert.Contains("Extra", Columns(table).Keys);
 
+            // A table that also holds the location's own column gets its geo columns too.
+            Sql("ALTER TABLE [" + table + "] ADD [Where] nvarchar(500)");
             entry.Answers[0].Value = "second";
             new FormEntryManager(wider).InsertFormEntries(table, new List<FormEntryDto> { entry });
             rows = Rows(table, "SELECT * FROM [" + table + "] ORDER BY ItemNo");
             Assert.Equal(new[] { "second", "" }, rows.Select(r => Value(table, r, "Notes")));
+            Assert.Equal("-0.12", decimal.Parse(Value(table, rows[0], "Where_lon")).ToString("0.##"));
+
+            // A copy that fails keeps the entry's rows as they were.
+            entry.UserFirstName = new string('a', 201);
+            Assert.Throws<Exception>(() => new FormEntryManager(wider).InsertFormEntries(table, new List<FormEntryDto> { entry }));
+            Assert.Equal(new[] { "second", "" }, Rows(table, "SELECT * FROM [" + table + "] ORDER BY ItemNo").Select(r => Value(table, r, "Notes")));
+        }
+
+        [Fact]
+        public void A_bulk_copy_failure_report_names_the_failing_row_and_keeps_nothing()
+        {
+            Start();
+            var table = "bulk_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Sql("CREATE TABLE [" + table + "] ([Id] int, [Name] nvarchar(3))");
+            var data = new DataTable();
+            data.Columns.Add("Id", typeof(int));
+            data.Columns.Add("Name", typeof(string));
+            data.Rows.Add(1, "abc");
+            data.Rows.Add(2, "abcd");
+
+            PlatformSyncAppHost.DataDbFactory.Run(conn =>
+            {
+                var cn = (SqlConnection)((OrmLiteConnection)conn).DbConnection;
+                var report = cn.GetBulkCopyFailedData("[" + table + "]", data.CreateDataReader());
+                Assert.Contains("[abcd]", report);
+                Assert.DoesNotContain("[abc]", report);
+                using (var count = new SqlCommand("SELECT COUNT(*) FROM [" + table + "]", cn))
+                {
+                    Assert.Equal(0, (int)count.ExecuteScalar());
+                }
+            });
         }
 
         [Fact]
@@ -123,16 +157,18 @@ namespace PlatformSync.Tests
             Sql("CREATE TABLE [" + table + "] ([Id] int, [Name] nvarchar(50), [_userIds] nvarchar(200), [_lastUpdated] datetime, [_deleted] bit)");
             Sql("INSERT INTO [" + table + "] VALUES (1, N'old', N'u1,u2', '2020-01-01 00:00:00.000', 0), " +
                 "(2, N'other', N'u2', '2024-06-01 00:00:00.000', 0), (3, N'gone', N'U1', '2024-06-01 00:00:00.000', 1), " +
-                "(4, N'everyone', NULL, '2024-06-01 00:00:00.000', 0)");
+                "(4, N'everyone', NULL, '2024-06-01 00:00:00.000', 0), (5, N'namesake', N'u10', '2024-06-01 00:00:00.000', 0)");
 
             var all = Assert.Single(DataSync.GenerateDataSources(new[] { table }, null));
-            Assert.Equal(4, all.Rows.Count);
+            Assert.Equal(5, all.Rows.Count);
             Assert.Null(all.NewRows);
 
             var changed = Assert.Single(DataSync.GenerateDataSources(new[] { table }, new DateTime(2024, 1, 1), new[] { "u1" }));
             Assert.Null(changed.Rows);
             Assert.Equal(new[] { "everyone" }, changed.NewRows.Select(r => r[1]));
             Assert.Equal(new[] { "gone" }, changed.DeletedRows.Select(r => r[1]));
+            var noUser = Assert.Single(DataSync.GenerateDataSources(new[] { table }, new DateTime(2024, 1, 1), new string[0]));
+            Assert.Equal(new[] { "everyone" }, noUser.NewRows.Select(r => r[1]));
         }
 
         [Fact]
@@ -157,6 +193,17 @@ namespace PlatformSync.Tests
             FormScreenDesign kept = null;
             control.Run(conn => kept = conn.FirstOrDefault<FormScreenDesign>("FormId = {0}", design.Id));
             Assert.Equal(design.Fields.Select(f => f.Name), kept.Design.Fields.Select(f => f.Name));
+
+            // A test design is read again each time and its stored row is replaced.
+            var trial = Design("trial");
+            trial.Status = "Test";
+            PublishForm(trial);
+            FormScreenDesign.Get(control, providerId, trial.Id);
+            trial.Fields.Add(Field("Later", FormElementType.Text));
+            PublishForm(trial);
+            Assert.Contains("Later", FormScreenDesign.Get(control, providerId, trial.Id).Design.Fields.Select(f => f.Name));
+            control.Run(conn => kept = conn.FirstOrDefault<FormScreenDesign>("FormId = {0}", trial.Id));
+            Assert.Contains("Later", kept.Design.Fields.Select(f => f.Name));
         }
     }
 }

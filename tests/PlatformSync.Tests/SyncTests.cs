@@ -33,12 +33,14 @@ namespace PlatformSync.Tests
             var first = Entry(design, DateTime.UtcNow.AddHours(-1), "first");
             PublishEntry(first);
             File.WriteAllText(PlatformData("media", first.Id.ToString("D"), "photo.jpg"), "jpeg bytes");
+            var fetchStart = DateTime.UtcNow;
 
             DataSync.SyncForm(externalId);
 
             Assert.Equal(2, Rows(table, "SELECT * FROM [" + table + "]").Count);
+            // The new date is taken before the fetch's pause between pages, not after it.
             Assert.InRange(PlatformConfig.GetLastSyncDate(PlatformSyncAppHost.ControlDbFactory, Configs.ProviderId, externalId),
-                DateTime.UtcNow.AddMinutes(-3), DateTime.UtcNow);
+                fetchStart.AddMinutes(-2), fetchStart.AddMinutes(-2).AddSeconds(20));
             var monitoring = JobStorage.Current.GetMonitoringApi();
             var download = monitoring.ScheduledJobs(0, 1000).Select(j => monitoring.JobDetails(j.Key).Job)
                 .Single(j => j.Method.Name == "DownloadMediaFile" && ((MediaFile)j.Args[0]).EntryId == first.Id);
@@ -62,6 +64,8 @@ namespace PlatformSync.Tests
             DataSync.SaveFormEntrySafe(Entry(design, DateTime.UtcNow, "one"));
 
             Assert.Equal(2, Rows(table, "SELECT * FROM [" + table + "]").Count);
+            // One saved entry leaves the form's sync date alone: entries before it are still to fetch.
+            Assert.Equal(new DateTime(1990, 1, 1), PlatformConfig.GetLastSyncDate(PlatformSyncAppHost.ControlDbFactory, Configs.ProviderId, design.ExternalId));
             var unknown = Entry(Design("Unknown"), DateTime.UtcNow, "lost");
             var error = Assert.Throws<Exception>(() => DataSync.SaveFormEntrySafe(unknown));
             Assert.StartsWith("Failed to save form entry " + unknown.Id, error.Message);

@@ -170,8 +170,10 @@ namespace Platform.Sync.Controllers
               }
             }
           }
-          catch (Exception)
+          catch (Exception ex)
           {
+            // The list may be incomplete, so the page says why.
+            TempData["InfoMessage"] = string.Format("Error loading failed jobs {0}", ex.Message);
           }
         }
 

@@ -81,7 +81,7 @@ namespace Platform.Sync.Controllers
           // Only the largest whole unit is shown, so 90 minutes reads "1 Hour".
           if (Math.Abs(timeSpan.TotalHours) >= 1)
           {
-            _runAt = string.Format("{0} {1}", Math.Abs(timeSpan.Hours), Math.Abs(timeSpan.Hours) == 1 ? "Hour" : "Hours");
+            _runAt = string.Format("{0} {1}", (int)Math.Abs(timeSpan.TotalHours), (int)Math.Abs(timeSpan.TotalHours) == 1 ? "Hour" : "Hours");
           }
           else if (Math.Abs(timeSpan.TotalMinutes) >= 1)
           {

@@ -128,6 +128,7 @@ namespace Platform.Sync.Data
       var controlDb = PlatformSyncAppHost.ControlDbFactory;
 
       var lastRetrievalDate = PlatformConfig.GetLastSyncDate(controlDb, Configs.ProviderId, externalId);
+      var fetchStart = DateTime.UtcNow;
       var unprocessedFormEntries = GetUnprocessedFormEntries(externalId, lastRetrievalDate);
 
       // Forms are processed in ascending FormId order. Each form's design decides the columns of
@@ -141,8 +142,9 @@ namespace Platform.Sync.Data
       }
 
       // This runs only after every form has been stored. If anything above throws, the date is
-      // left unchanged and the next run fetches from the same point.
-      PlatformConfig.UpdateLastSyncDate(controlDb, Configs.ProviderId, externalId);
+      // left unchanged and the next run fetches from the same point. The new date is taken from the
+      // start of the fetch, so entries that arrive while it pages are fetched next time.
+      PlatformConfig.UpdateLastSyncDate(controlDb, Configs.ProviderId, externalId, fetchStart);
     }
 
     public static void ProcessEntries(FormScreenDto formScreen, string externalId, List<FormEntryDto> unprocessedEntries)
@@ -240,8 +242,6 @@ namespace Platform.Sync.Data
       unprocessedEntries.Add(request);
 
       ProcessEntries(design, request.FormExternalId, unprocessedEntries);
-      // A single saved entry also moves the form's last sync date forward.
-      PlatformConfig.UpdateLastSyncDate(controlDb, Configs.ProviderId, request.FormExternalId);
     }
 
     /// <summary>
@@ -264,9 +264,10 @@ namespace Platform.Sync.Data
             // Joining and splitting again breaks up ids that themselves contain commas. For
             // example, {"a,b","c"} becomes a, b, c.
             var users = (String.Join(",", userIds.ToArray())).Split(',');
-            // Each id is trimmed, has its quotes doubled and is matched as a substring. Ids a and
-            // b give "_userIds IS NULL OR _userIds LIKE N'%a%' OR _userIds LIKE N'%b%'".
-            var userIdQueryPart = "OR " + userIdCol + " LIKE N'" + String.Join(" OR " + userIdCol + " LIKE N'", users.Where(i => string.IsNullOrEmpty(i) == false).Select(i => "%" + i.Trim().Replace("'", "''") + "%'").ToArray());
+            // Each id is trimmed, has its quotes doubled and is matched as one whole item of the
+            // comma-separated list. Ids a and b give "_userIds IS NULL OR CONCAT(',', REPLACE(_userIds,
+            // ' ', ''), ',') LIKE N'%,a,%' OR ... LIKE N'%,b,%'"; no ids give "_userIds IS NULL".
+            var userIdQueryPart = String.Concat(users.Where(i => string.IsNullOrEmpty(i) == false).Select(i => "OR CONCAT(',', REPLACE(" + userIdCol + ", ' ', ''), ',') LIKE N'%," + i.Trim().Replace("'", "''") + ",%' ").ToArray());
             query = query + " WHERE (" + userIdCol + " IS NULL " + userIdQueryPart + ")";
             // Once a WHERE clause exists, later filters are joined with AND.
             condition = " AND ";

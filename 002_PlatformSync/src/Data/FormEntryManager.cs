@@ -282,13 +282,12 @@ namespace Platform.Sync.Data
                                                          }
                                                    }
 
-                                                   removeExisting(sqlConn, tableName, entryData);
                                                    PerformBulkCopy(sqlConn, tableName, entryData, existingCols, true);
                                              });
            return mediaFileQueries;
         }
 
-        private void removeExisting(SqlConnection sqlConn, string tableName, DataTable entryData)
+        private void removeExisting(SqlConnection sqlConn, string tableName, DataTable entryData, SqlTransaction transaction)
         {
             var ids = new List<Guid>();
             foreach (DataRow dr in entryData.Rows)
@@ -301,15 +300,15 @@ namespace Platform.Sync.Data
             while((idBatch = ids.Skip(batchsize * numBatches).Take(batchsize).ToList()) != null && idBatch.Count > 0)
             {
                   var deleteSql = "DELETE FROM [" + tableName + "] WHERE Id IN ({0})".SqlFormat(idBatch.SqlInValues());
-                  ExecuteNonQuery(sqlConn, deleteSql);
+                  ExecuteNonQuery(sqlConn, deleteSql, transaction);
                   numBatches ++;
             }
         }
 
-        bool ExecuteNonQuery(SqlConnection sqlConn, string sql)
+        bool ExecuteNonQuery(SqlConnection sqlConn, string sql, SqlTransaction transaction = null)
         {
               var success = false;
-              using (var cmd = new SqlCommand(sql, sqlConn))
+              using (var cmd = new SqlCommand(sql, sqlConn, transaction))
               {
                     cmd.ExecuteNonQuery();
                     success = true;
@@ -360,8 +359,9 @@ namespace Platform.Sync.Data
                                         else
                                         {
                                               bulkCopy.ColumnMappings.Add(field.Name, $"[{colName}]");
-                                              // A media field's geo columns, filled when StoreMediaGeoValues is on.
-                                              for (int ctr = 0; field.HasGeo && Utils.Configs.StoreMediaGeoValues && ctr < geoPointCols.Length; ctr++)
+                                              // The geo columns of a location whose own column exists, or of a media
+                                              // field when StoreMediaGeoValues is on.
+                                              for (int ctr = 0; (field.Type == FormElementType.GeoPoint || field.HasGeo && Utils.Configs.StoreMediaGeoValues) && ctr < geoPointCols.Length; ctr++)
                                               {
                                                     bulkCopy.ColumnMappings.Add($"{field.Name}{geoPointCols[ctr]}", $"[{colName}{geoPointCols[ctr]}]");
                                               }
@@ -377,6 +377,8 @@ namespace Platform.Sync.Data
                               throw new Exception("Duplicate columns found in Column Mappings. See following: '" + duplicatesMappings.ToJson() + "'.");
                           }
 
+                          // The entries' old rows go in the same transaction, so a failed copy keeps them.
+                          removeExisting(sqlConn, tableName, entryData, transaction);
                           bulkCopy.WriteToServer(entryData);
                           transaction.Commit();
                       }

@@ -21,12 +21,15 @@ namespace Platform.Sync.Data
             if (mediaFileQueries.Count() > 0)
             {
                 var approxTimePerDownload = TimeSpan.FromSeconds(1);
+                var delay = TimeSpan.Zero;
                 var start = DateTime.Now.ToString("yyyyMM");
                 var directory = Path.Combine(Configs.MediaPath, externalId, start);
                 Directory.CreateDirectory(directory);
                 foreach (var mediaFileQuery in mediaFileQueries)
                 {
-                    BackgroundJob.Schedule(() => DownloadMediaFile(mediaFileQuery, directory), approxTimePerDownload);
+                    // Each download starts one slot after the one before.
+                    delay += approxTimePerDownload;
+                    BackgroundJob.Schedule(() => DownloadMediaFile(mediaFileQuery, directory), delay);
                 }
             }
 

@@ -21,8 +21,10 @@ namespace Platform.Sync.Emailer
 
             // The SmtpClient takes its host and credentials from the application configuration.
             // The method returns true, and a failed send throws instead of returning false.
-            var client = new SmtpClient();
-            client.Send(message);
+            using (var client = new SmtpClient())
+            {
+                client.Send(message);
+            }
 
             return true;
         }

@@ -3,6 +3,7 @@ using System;
 using Platform.Sync;
 using Platform.Sync.Clients;
 using ServiceStack.OrmLite;
+using ServiceStack.DataAnnotations;
 using Platform.Sync.Cache;
 using Platform.ServiceModel.External;
 using System.Collections.Generic;
@@ -23,6 +24,7 @@ namespace Platform.Sync.Models
         public int ProviderId { get; set; }
         public string ExternalId { get; set; }
         public int Version { get; set; }
+        [PrimaryKey]
         public Guid FormId { get; set; }
         public FormScreenDto Design { get; set; }
 
@@ -44,8 +46,8 @@ namespace Platform.Sync.Models
                 isTest = screenDesign?.Design?.Status.Equals("test", StringComparison.InvariantCultureIgnoreCase);
             });
 
-            // When the stored row is a test design, it is fetched again and inserted as a new row
-            // rather than updated.
+            // When the stored row is a test design, it is fetched again and the stored row is
+            // updated.
             if (isTest.GetValueOrDefault() || screenDesign == null)
             {
                 var query = new FormScreenDto {Id = formId};
@@ -61,7 +63,8 @@ namespace Platform.Sync.Models
                 {
                     screenDesign.Design = result.FormScreen;
                     screenDesign.ExternalId = screenDesign.Design.ExternalId;
-                    screenDesign.Add(dbFact);
+                    if (isTest.GetValueOrDefault()) screenDesign.Update(dbFact);
+                    else screenDesign.Add(dbFact);
                 }
             }
 

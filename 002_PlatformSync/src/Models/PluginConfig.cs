@@ -80,7 +80,7 @@ namespace Platform.Sync.Models
             // find it later.
             if (c == null)
             {
-                config.FormSyncConfig.Add(new FormSyncConfig { ExternalId = externalId, LastSyncTime = new DateTime(1990, 1, 1) });
+                config.FormSyncConfig.Add(new FormSyncConfig { ExternalId = externalId, LastSyncTime = new DateTime(1990, 1, 1), LastReceivedTime = new DateTime(1990, 1, 1) });
                 config.Update(dbFact);
             }
             else
@@ -90,12 +90,13 @@ namespace Platform.Sync.Models
             return dt;
         }
 
-        public static void UpdateLastSyncDate(IDbConnectionFactory dbFact, int providerId, string externalId)
+        public static void UpdateLastSyncDate(IDbConnectionFactory dbFact, int providerId, string externalId, DateTime? fetchStart = null)
         {
             var config = PlatformConfig.Get(dbFact, providerId);
-            // The time is set back 2 minutes from UTC now, so the next sync window overlaps the
-            // last one. An entry must exist already, or this throws NullReferenceException.
-            config.FormSyncConfig.Where(sc => sc.ExternalId == externalId).FirstOrDefault().LastSyncTime = DateTime.UtcNow.AddMinutes(-2);
+            // The time is set back 2 minutes from the start of the fetch (UTC now if not given), so
+            // the next sync window overlaps the last one. An entry must exist already, or this throws
+            // NullReferenceException.
+            config.FormSyncConfig.Where(sc => sc.ExternalId == externalId).FirstOrDefault().LastSyncTime = (fetchStart ?? DateTime.UtcNow).AddMinutes(-2);
             
             config.Update(dbFact);
         }
@@ -108,7 +109,7 @@ namespace Platform.Sync.Models
             var c = fsc.Where(sc => sc.ExternalId == externalId).FirstOrDefault();
             if (c == null)
             {
-                config.FormSyncConfig.Add(new FormSyncConfig { ExternalId = externalId, LastReceivedTime = new DateTime(1990, 1, 1) });
+                config.FormSyncConfig.Add(new FormSyncConfig { ExternalId = externalId, LastSyncTime = new DateTime(1990, 1, 1), LastReceivedTime = new DateTime(1990, 1, 1) });
                 config.Update(dbFact);
             }
             else

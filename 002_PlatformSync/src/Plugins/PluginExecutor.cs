@@ -71,7 +71,7 @@ namespace Platform.Sync.Plugins
                     _assemblyPathCache.Add(shadowFile);
 
                     var plugins =
-                        assembly.GetTypes().Where(type => typeof(ISyncPlugin).IsAssignableFrom(type));
+                        assembly.GetTypes().Where(type => typeof(ISyncPlugin).IsAssignableFrom(type) && !type.IsAbstract);
 
                     pluginTypes.AddRange(plugins);
 
@@ -81,7 +81,7 @@ namespace Platform.Sync.Plugins
                     typeof(BuildManager).GetMethod("AddCompilationDependency")?.Invoke(null, new object[] { assembly.FullName });
 
 
-                    assembly.GetTypes().Where(type => typeof(ISyncPluginController).IsAssignableFrom(type)).ToList()
+                    assembly.GetTypes().Where(type => typeof(ISyncPluginController).IsAssignableFrom(type) && !type.IsAbstract).ToList()
                         .ForEach(type =>
                         {
                             // Each controller is created once here just to read its Name, so it
@@ -105,6 +105,10 @@ namespace Platform.Sync.Plugins
                 {
                     // If a BadImageFormatException exception is thrown, the file is
                     // not an assembly, so skip it.
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    // The plugin needs an assembly that is not there, so skip it.
                 }
             }
 

@@ -39,7 +39,7 @@ namespace Platform.Integration
                         {
                             value = string.Empty;
                         }
-                        else if (type.ToLower().StartsWith("date"))
+                        else if (type.ToLower().StartsWith("date") && !type.ToLower().StartsWith("datetimeoffset"))
                         {
                             // Twelve-hour clock with AM/PM in a fixed culture, e.g. 14:05:09 on 3
                             // Feb 2020 gives "2020-02-03 02:05:09 PM".
@@ -71,9 +71,9 @@ namespace Platform.Integration
                         }
                         else
                         {
-                            // Other types use their default ToString, which follows the current
-                            // thread culture and reads the column by name rather than position.
-                            value = reader[column.Key].ToString();
+                            // Other types, datetimeoffset too, use their default ToString, which
+                            // follows the current thread culture.
+                            value = reader[i].ToString();
                         }
 
                         row.Add(value);
