@@ -354,14 +354,14 @@ namespace Platform.ServiceModel.External
         {
             elemType = FormElementType.Text;
 
-            var vName = formDesign.Fields.Where(fd => fd.Name.ToLower() == dataName.ToLower()).FirstOrDefault();
-            if (vName == null)
+            var vField = formDesign.Fields.Where(fd => fd.Name.ToLower() == dataName.ToLower()).FirstOrDefault();
+            if (vField == null)
             {
                 return false;
             }
 
-            elemType = vName.Type;
-            switch (vName.Type)
+            elemType = vField.Type;
+            switch (vField.Type)
             {
                 case FormElementType.RepeatGroup:
                 case FormElementType.Step:
@@ -378,13 +378,13 @@ namespace Platform.ServiceModel.External
         /// </summary>
         public static bool IsGeoPointType(string dataName, FormScreenDto formDesign)
         {
-            var vName = formDesign.Fields.Where(fd => fd.Name == dataName).FirstOrDefault();
-            if (vName == null)
+            var vField = formDesign.Fields.Where(fd => fd.Name == dataName).FirstOrDefault();
+            if (vField == null)
             {
                 return false;
             }
 
-            if (vName.Type == FormElementType.GeoPoint)
+            if (vField.Type == FormElementType.GeoPoint)
             {
                 return true;
             }
@@ -398,14 +398,14 @@ namespace Platform.ServiceModel.External
         public static bool IsMediaType(string dataName, FormScreenDto formDesign, out bool hasGeo)
         {
             hasGeo = false;
-            var vName = formDesign.Fields.Where(fd => fd.Name == dataName).FirstOrDefault();
-            if (vName == null)
+            var vField = formDesign.Fields.Where(fd => fd.Name == dataName).FirstOrDefault();
+            if (vField == null)
             {
                 return false;
             }
 
-            var vType = vName.Type;
-            hasGeo = vName.HasGeo;
+            var vType = vField.Type;
+            hasGeo = vField.HasGeo;
             switch (vType)
             {
                 case FormElementType.Audio:
@@ -421,8 +421,7 @@ namespace Platform.ServiceModel.External
 
         public static bool IsAnswerField(string dataName, FormScreenDto formDesign)
         {
-            var elemType = new FormElementType();
-            return IsAnswerField(dataName, formDesign, out elemType);
+            return IsAnswerField(dataName, formDesign, out _);
         }
 
         /// <summary>
@@ -481,12 +480,12 @@ namespace Platform.ServiceModel.External
                         var vColName = "";
                         var vDataType = "";
     
-                        foreach(var row in vSchemaTable.Rows) 
+                        foreach(DataRow row in vSchemaTable.Rows) 
                         {
-                            vColName = ((DataRow)row).Field<string>("ColumnName");
-                            vDataType = ((DataRow)row).Field<string>("DataTypeName");
+                            vColName = row.Field<string>("ColumnName");
+                            vDataType = row.Field<string>("DataTypeName");
 
-                            colNames.Add(vColName, vDataType + "(" + ((DataRow)row).Field<int>("ColumnSize") + ")");
+                            colNames.Add(vColName, vDataType + "(" + row.Field<int>("ColumnSize") + ")");
                         }
                     }
                 }
@@ -565,8 +564,6 @@ namespace Platform.ServiceModel.External
                     }
                 }
             }
-
-            return;
         }
 
         public static string SqlDataType(FormElementType elementType)
@@ -583,7 +580,7 @@ namespace Platform.ServiceModel.External
         /// This always moves forward at least one day; asking for the same weekday as from gives
         /// the date a week later. The time of day is kept.
         /// </summary>
-        public static System.DateTime Next(this DateTime from, DayOfWeek dayOfWeek)
+        public static DateTime Next(this DateTime from, DayOfWeek dayOfWeek)
         {
             int start = (int)from.DayOfWeek;
             int target = (int)dayOfWeek;
