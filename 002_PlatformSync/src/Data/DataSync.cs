@@ -73,9 +73,7 @@ namespace Platform.Sync.Data
       {
         // One job is queued per id, each carrying its own id as the argument.
         var externalId = externalIds[i];
-#pragma warning disable 612
         BackgroundJob.Enqueue(() => SyncFormSafe(externalId));
-#pragma warning restore 612
       }
     }
 
@@ -100,9 +98,7 @@ namespace Platform.Sync.Data
     /// </summary>
     [ExponentialBackOffRetry(Attempts = 0)]
     [DisableConcurrentExecution(20)]
-#pragma warning disable 612
     public static void SyncFormSafe(string externalId)
-#pragma warning restore 612
     {
       try
       {
@@ -121,9 +117,7 @@ namespace Platform.Sync.Data
     /// Fills all entries into the Form tables regardless of whether the entry has been edited or not
     /// </summary>
     /// <param name="externalId"></param>
-#pragma warning disable 612
     public static void SyncForm(string externalId)
-#pragma warning restore 612
     {
       var controlDb = PlatformSyncAppHost.ControlDbFactory;
 
@@ -135,10 +129,10 @@ namespace Platform.Sync.Data
       // its table.
       var entryByForms = unprocessedFormEntries.GroupBy(entry => { return entry.FormId; }).OrderBy(grp => grp.Key).ToList();
 
-      foreach (var formId in entryByForms)
+      foreach (var formEntries in entryByForms)
       {
-        var design = FormScreenDesign.Get(controlDb, Configs.ProviderId, formId.Key).Design;
-        ProcessEntries(design, externalId, unprocessedFormEntries.Where(entry => { return entry.FormId == formId.Key; }).ToList());
+        var design = FormScreenDesign.Get(controlDb, Configs.ProviderId, formEntries.Key).Design;
+        ProcessEntries(design, externalId, unprocessedFormEntries.Where(entry => { return entry.FormId == formEntries.Key; }).ToList());
       }
 
       // This runs only after every form has been stored. If anything above throws, the date is
@@ -217,9 +211,7 @@ namespace Platform.Sync.Data
     /// <param name="request"></param>
     [ExponentialBackOffRetry(Attempts = 3)]
     [DisableConcurrentExecution(20)]
-#pragma warning disable 612
     public static void SaveFormEntrySafe(FormEntryDto request)
-#pragma warning restore 612
     {
       try
       {
@@ -263,7 +255,7 @@ namespace Platform.Sync.Data
           {
             // Joining and splitting again breaks up ids that themselves contain commas. For
             // example, {"a,b","c"} becomes a, b, c.
-            var users = (String.Join(",", userIds.ToArray())).Split(',');
+            var users = String.Join(",", userIds).Split(',');
             // Each id is trimmed, has its quotes doubled and is matched as one whole item of the
             // comma-separated list. Ids a and b give "_userIds IS NULL OR CONCAT(',', REPLACE(_userIds,
             // ' ', ''), ',') LIKE N'%,a,%' OR ... LIKE N'%,b,%'"; no ids give "_userIds IS NULL".
@@ -278,15 +270,11 @@ namespace Platform.Sync.Data
           Rows deletedRecords = null;
           if (columns.ContainsKey(lastUpdatedCol) && columns.ContainsKey(deleteCol) && lastUpdated.HasValue)
           {
-            var query2 = query + condition + lastUpdatedCol + " >= {0} AND " + deleteCol + " = {1}";
-            // This is the same filter as the one below, differing only in the deleted flag: false
-            // returns changed rows and true returns deleted ones.
-            var convertedQuery = query2.SqlFormat(lastUpdated.Value, false);
-            newRecords = cn.GenRows(externalId, convertedQuery);
-
-            var query3 = query + condition + lastUpdatedCol + " >= {0} AND " + deleteCol + " = {1}";
-            var convertedQuery3 = query3.SqlFormat(lastUpdated.Value, true);
-            deletedRecords = cn.GenRows(externalId, convertedQuery3);
+            var changesQuery = query + condition + lastUpdatedCol + " >= {0} AND " + deleteCol + " = {1}";
+            // The deleted flag picks the rows: false returns changed rows and true returns deleted
+            // ones.
+            newRecords = cn.GenRows(externalId, changesQuery.SqlFormat(lastUpdated.Value, false));
+            deletedRecords = cn.GenRows(externalId, changesQuery.SqlFormat(lastUpdated.Value, true));
           }
           else
           {
