@@ -123,7 +123,6 @@ namespace Platform.Sync.Controllers
           // A non-empty RetryCount marks the job as a retry and not a first run.
           if (job.Properties != null && job.Properties.ContainsKey("RetryCount") && string.IsNullOrEmpty(job.Properties["RetryCount"]) == false)
           {
-            var retryCount = job.Properties["RetryCount"];
             scheduledJob.FirstRun = false;
           }
           else

@@ -55,7 +55,7 @@ namespace Platform.Sync.Data
                                                {
                                                    var sqlConn = (conn as OrmLiteConnection).DbConnection as SqlConnection;
                                                    var existingCols = sqlConn.GetColumnNames(tableName);
-                                                   var addCols = formScreen.Fields.Select(item => item).ToList();
+                                                   var addCols = formScreen.Fields.ToList();
                                                    if(existingCols.Count() == 0)
                                                    {
                                                       var createTablSql = $@"
@@ -231,8 +231,8 @@ namespace Platform.Sync.Data
                                                                row["ItemNo"] = itemNo;
                                                                foreach (var response in answer)
                                                                {
-                                                                     bool isMediaFile = false;
-                                                                     var isMedia = HelperFunctions.IsMediaType(response.Key, formScreen, out isMediaFile);
+                                                                     bool hasGeo = false;
+                                                                     var isMedia = HelperFunctions.IsMediaType(response.Key, formScreen, out hasGeo);
                                                                      if (HelperFunctions.IsGeoPointType(response.Key, formScreen))
                                                                      {
                                                                            if (existingCols.ContainsKey(response.Key))
@@ -245,7 +245,7 @@ namespace Platform.Sync.Data
                                                                                  row[$"{response.Key}{geoPointCols[ctr]}"] = HelperFunctions.ExtractGeoPointValue(geo, geoPointCols[ctr]);
                                                                            }
                                                                      }
-                                                                     else if (!String.IsNullOrEmpty(response.Value) && isMedia && isMediaFile && response.Value.Contains("|"))
+                                                                     else if (!String.IsNullOrEmpty(response.Value) && isMedia && hasGeo && response.Value.Contains("|"))
                                                                      {
                                                                            var fileValues = response.Value.Split('|');
                                                                            var filename = fileValues[0];
@@ -319,7 +319,7 @@ namespace Platform.Sync.Data
 
         void PerformBulkCopy(SqlConnection sqlConn, string tableName, DataTable entryData, IDictionary<string, string> existingCols, bool mapCols = false)
         {
-            using (var transaction = sqlConn.BeginTransaction() as SqlTransaction)
+            using (var transaction = sqlConn.BeginTransaction())
             {
                   using (var bulkCopy = new SqlBulkCopy(sqlConn, SqlBulkCopyOptions.FireTriggers, transaction))
                   {

@@ -22,8 +22,8 @@ namespace Platform.Sync.Data
             {
                 var approxTimePerDownload = TimeSpan.FromSeconds(1);
                 var delay = TimeSpan.Zero;
-                var start = DateTime.Now.ToString("yyyyMM");
-                var directory = Path.Combine(Configs.MediaPath, externalId, start);
+                var month = DateTime.Now.ToString("yyyyMM");
+                var directory = Path.Combine(Configs.MediaPath, externalId, month);
                 Directory.CreateDirectory(directory);
                 foreach (var mediaFileQuery in mediaFileQueries)
                 {

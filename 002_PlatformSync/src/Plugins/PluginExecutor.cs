@@ -158,7 +158,6 @@ namespace Platform.Sync.Plugins
                 // job every time.
                 if (plugin.Schedule() != null && plugin.Schedule().MethodCall != null)
                 {
-                    var delay = plugin.Schedule().Delay;
                     var syncCall = plugin.Schedule();
                     // A one-off job is queued on every call of this method, unlike the recurring
                     // job below.
