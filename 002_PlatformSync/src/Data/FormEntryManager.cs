@@ -120,9 +120,7 @@ namespace Platform.Sync.Data
                                                          {
                                                                if (HelperFunctions.IsAnswerField(column.Name, formScreen) && !FendavexColumns.Keys.Contains(column.Name, new StringIgnoreCaseComparer()))
                                                                {
-                                                                     var colName = column.Name;
                                                                      var colDataType = HelperFunctions.SqlDataType(column.Type);
-                                                                     var dataType = HelperFunctions.DataType(column.Type);
                                                                      if (column.Type == FormElementType.GeoPoint)
                                                                      {
                                                                            if (existingTable.Contains(column.Name))
