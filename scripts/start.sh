@@ -1,6 +1,6 @@
 #!/bin/bash
 # Builds and starts the program on this machine: the services (scripts/services.sh), then
-# fastcgi-mono-server4 serving 002_PlatformSync behind nginx on http://127.0.0.1:8080/.
+# fastcgi-mono-server4 serving Platform.Sync behind nginx on http://127.0.0.1:8080/.
 set -e
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${PLATFORMSYNC_RUN:-/tmp/platformsync-run}
@@ -9,8 +9,8 @@ dotnet build PlatformSync.sln
 bash scripts/stop.sh
 bash scripts/services.sh start
 export MONO_IOMAP=all
-cd 002_PlatformSync
-nohup fastcgi-mono-server4 /applications=/:"$ROOT/002_PlatformSync" /socket=tcp:127.0.0.1:9090 \
+cd Platform.Sync
+nohup fastcgi-mono-server4 /applications=/:"$ROOT/Platform.Sync" /socket=tcp:127.0.0.1:9090 \
   > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
 cd "$ROOT"
@@ -23,7 +23,7 @@ http {
   access_log off;
   server {
     listen 127.0.0.1:8080;
-    root $ROOT/002_PlatformSync;
+    root $ROOT/Platform.Sync;
     location / {
       fastcgi_pass 127.0.0.1:9090;
       include /etc/nginx/fastcgi_params;
